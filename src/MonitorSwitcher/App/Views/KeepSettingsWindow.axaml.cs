@@ -23,7 +23,7 @@ public sealed partial class KeepSettingsWindow : Window
         Closed += (_, _) => timer.Stop();
     }
 
-    public static async Task<bool> ShowAsync(Window owner, TimeSpan timeout, string note)
+    public static async Task<bool> ShowAsync(Window? owner, TimeSpan timeout, string note)
     {
         var window = new KeepSettingsWindow();
         // Rounds to whole seconds and never starts below 1, so a zero or negative timeout still

@@ -20,7 +20,7 @@ public sealed partial class MessageWindow : Window
         SecondaryButton.Click += (_, _) => Close();
     }
 
-    public static Task ShowNoticeAsync(Window owner, string title, string message)
+    public static Task ShowNoticeAsync(Window? owner, string title, string message)
     {
         var window = new MessageWindow
         {
@@ -30,7 +30,7 @@ public sealed partial class MessageWindow : Window
         return window.ShowOwnedAsync(owner);
     }
 
-    public static async Task<bool> ShowConfirmationAsync(Window owner, string title, string message, string confirmLabel)
+    public static async Task<bool> ShowConfirmationAsync(Window? owner, string title, string message, string confirmLabel)
     {
         var window = new MessageWindow();
         window.TitleText.Text = title;
@@ -66,5 +66,5 @@ public sealed partial class MessageWindow : Window
     /// Both entry points share this, so notices and confirmations open the same way through
     /// DialogHost.
     /// </summary>
-    private Task ShowOwnedAsync(Window owner) => DialogHost.ShowAsync(this, owner);
+    private Task ShowOwnedAsync(Window? owner) => DialogHost.ShowAsync(this, owner);
 }

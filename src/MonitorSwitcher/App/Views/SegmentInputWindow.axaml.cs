@@ -9,7 +9,7 @@ namespace MonitorSwitcher.App.Views;
 /// </summary>
 public sealed partial class SegmentInputWindow : Window
 {
-    private SceneSegmentInput result;
+    private SceneSegmentInput? result;
 
     public SegmentInputWindow()
     {
@@ -31,7 +31,7 @@ public sealed partial class SegmentInputWindow : Window
         };
     }
 
-    public static async Task<SceneSegmentInput> PromptAsync(Window owner, string title, SceneSegmentInput initial)
+    public static async Task<SceneSegmentInput?> PromptAsync(Window? owner, string title, SceneSegmentInput initial)
     {
         var window = new SegmentInputWindow();
         window.TitleText.Text = title;

@@ -29,7 +29,7 @@ public sealed partial class TextInputWindow : Window
         };
     }
 
-    public static async Task<string?> PromptAsync(Window owner, string title, string prompt, string initialValue)
+    public static async Task<string?> PromptAsync(Window? owner, string title, string prompt, string initialValue)
     {
         var window = new TextInputWindow();
         window.TitleText.Text = title;
