@@ -46,6 +46,31 @@ public sealed class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+        LoadThemes();
+    }
+
+    /// <summary>
+    /// Loads the compiled tokens, icon, shell and dialog styles, then the tray popup styles, whose
+    /// static resources need the tokens already in place.
+    /// </summary>
+    private void LoadThemes()
+    {
+        var context = new CompiledAvaloniaXaml.XamlIlContext.Context<Application>(
+            null, new object[] { CompiledAvaloniaXaml.cu.Singleton }, "avares://MonitorSwitcherGUI/App.axaml")
+        {
+            RootObject = this,
+            IntermediateRoot = this,
+        };
+        context.PushParent(this);
+        Resources.MergedDictionaries.Add(CompiledAvaloniaXaml.AvaloniaResources.BuildTokens(context));
+        var icons = new Avalonia.Styling.Styles();
+        CompiledAvaloniaXaml.cr.awy(context, icons);
+        var shell = new Avalonia.Styling.Styles();
+        CompiledAvaloniaXaml.CompiledXaml.PopulateShellStyles(context, shell);
+        var dialogs = new Avalonia.Styling.Styles();
+        CompiledAvaloniaXaml.DialogStyles.Load(context, dialogs);
+        Styles.AddRange([icons, shell, dialogs,
+            (Avalonia.Styling.IStyle)AvaloniaXamlLoader.Load(new System.Uri("avares://MonitorSwitcherGUI/gui/themes/popup.axaml"))]);
     }
 
     public override void OnFrameworkInitializationCompleted()
@@ -389,16 +414,16 @@ public sealed class App : Application
             Services.GetRequiredService<ISceneService>(),
             Services.GetRequiredService<ISceneHotkeySettingsStore>(),
             Services.GetRequiredService<ILastAppliedSceneStore>(),
-            onOpenProfiles: ShowManager,
-            onOpenScenes: ShowSceneManager,
-            onExit: () => window.Close(),
-            onSwitchFailed: ReportApplyFailure,
-            onSwitchWarning: ReportApplyWarning,
-            onScenePick: ApplySceneInBackground,
-            updateBanner: Services.GetRequiredService<UpdateCoordinator>() is { HasKnownUpdate: true, LastResult: { } lastResult }
+            openManager: ShowManager,
+            openSceneManager: ShowSceneManager,
+            requestClose: () => window.Close(),
+            reportFailure: ReportApplyFailure,
+            reportWarning: ReportApplyWarning,
+            applyScene: ApplySceneInBackground,
+            updateLabel: Services.GetRequiredService<UpdateCoordinator>() is { HasKnownUpdate: true, LastResult: { } lastResult }
                 ? $"Update available — {lastResult.LatestVersion}"
                 : null,
-            onShowUpdate: ShowUpdateDialog);
+            openUpdateDialog: ShowUpdateDialog);
         popup = window;
         window.Closed += (_, _) => popup = null;
         window.ShowAt(new PixelPoint(x, y));
@@ -440,8 +465,8 @@ public sealed class App : Application
             Services.GetRequiredService<IDialogService>(),
             updated => sceneHotkeys?.Apply(updated),
             ApplySceneInBackground,
-            poke: () => Services.GetRequiredService<SceneScheduler>().Poke(),
-            icc: Services.GetRequiredService<IIccProfileService>());
+            sceneFilesChanged: () => Services.GetRequiredService<SceneScheduler>().Poke(),
+            iccProfiles: Services.GetRequiredService<IIccProfileService>());
     }
 
     private void ApplySceneInBackground(string sceneName)
@@ -499,7 +524,7 @@ public sealed class App : Application
             ShowUpdateDialog);
     }
 
-    private void ShowEditor(string profileName)
+    private void ShowEditor(string? profileName)
     {
         // Only one editor at a time; a second request focuses the open one even when it was opened
         // for a different profile.
@@ -516,8 +541,8 @@ public sealed class App : Application
             Services.GetRequiredService<IProfileService>(),
             Services.GetRequiredService<IDialogService>(),
             profileName,
-            onSaved: RefreshManager,
-            onClose: () => window.Close());
+            changesSaved: RefreshManager,
+            requestClose: () => window.Close());
 
         editor = window;
         window.Closed += (_, _) => editor = null;

@@ -416,16 +416,16 @@ public sealed partial class ProfileEditorViewModel : ObservableObject
             // and 3. "•" marks a group where no member has a number.
             string numberLabel = numbers.Count > 0 ? string.Join("|", numbers) : "•";
             items.Add(new ArrangementItem(
-                GroupKey: group.Key,
+                Key: group.Key,
                 X: anchor.X,
                 Y: anchor.Y,
                 Width: members.Max(m => m.Footprint.Width),
                 Height: members.Max(m => m.Footprint.Height),
-                NumberLabel: numberLabel,
+                Label: numberLabel,
                 IsPrimary: members.Any(m => m.IsPrimary),
                 IsSelected: members.Any(m => m.Key == SelectedKey),
                 IsOffline: members.Any(m => m.IsOfflineHardware),
-                Title: string.Join(", ", members.Select(m => m.Source.FriendlyName).Where(n => !string.IsNullOrWhiteSpace(n)))));
+                Tooltip: string.Join(", ", members.Select(m => m.Source.FriendlyName).Where(n => !string.IsNullOrWhiteSpace(n)))));
         }
         Arrangement = new ArrangementModel(items);
     }

@@ -65,7 +65,7 @@ public sealed partial class SceneManagerWindow : Window
                 {
                     [Grid.ColumnProperty] = 1,
                     Classes = { "empty-state" },
-                    [!Visual.IsVisibleProperty] = new Binding("ShowNoScenes"),
+                    [!Visual.IsVisibleProperty] = new Binding("ShowEmptyState"),
                     Children =
                     {
                         new TextBlock { Classes = { "title" }, Text = "No scenes yet" },
@@ -102,7 +102,7 @@ public sealed partial class SceneManagerWindow : Window
                     new TextBlock
                     {
                         Classes = { "caption" },
-                        [!TextBlock.TextProperty] = new Binding("StatusText")
+                        [!TextBlock.TextProperty] = new Binding("Summary")
                     }
                 }
             },
@@ -119,7 +119,7 @@ public sealed partial class SceneManagerWindow : Window
                 Content = new ListBox
                 {
                     [!ItemsControl.ItemsSourceProperty] = new Binding("Scenes"),
-                    [!ListBox.SelectedItemProperty] = new Binding("SelectedScene"),
+                    [!ListBox.SelectedItemProperty] = new Binding("Selected"),
                     Classes = { "profiles" },
                     Margin = new Thickness(0, 0, 0, 8),
                     ItemTemplate = new FuncDataTemplate<SceneEntryViewModel>((_, _) => BuildSceneEntryTemplate())
@@ -137,7 +137,7 @@ public sealed partial class SceneManagerWindow : Window
     {
         [Grid.ColumnProperty] = 1,
         Classes = { "detail" },
-        [!Visual.IsVisibleProperty] = new Binding("HasSelectedScene"),
+        [!Visual.IsVisibleProperty] = new Binding("HasSelection"),
         Children =
         {
             new StackPanel
@@ -160,12 +160,12 @@ public sealed partial class SceneManagerWindow : Window
                                 // When SelectedScene is null the path cannot resolve. The fallback
                                 // shows empty text instead of a binding error value.
                                 Classes = { "title" },
-                                [!TextBlock.TextProperty] = new Binding("SelectedScene.Name") { FallbackValue = "" }
+                                [!TextBlock.TextProperty] = new Binding("Selected.Name") { FallbackValue = "" }
                             },
                             new TextBlock
                             {
                                 Classes = { "caption" },
-                                [!TextBlock.TextProperty] = new Binding("SelectedSceneDescription")
+                                [!TextBlock.TextProperty] = new Binding("Selected.Summary")
                             }
                         }
                     },
@@ -173,10 +173,10 @@ public sealed partial class SceneManagerWindow : Window
                     {
                         Classes = { "hotkey-badge", "accent" },
                         VerticalAlignment = VerticalAlignment.Top,
-                        [!Visual.IsVisibleProperty] = new Binding("SelectedScene.HasHotkey") { FallbackValue = false },
+                        [!Visual.IsVisibleProperty] = new Binding("Selected.HasHotkey") { FallbackValue = false },
                         Child = new TextBlock
                         {
-                            [!TextBlock.TextProperty] = new Binding("SelectedScene.HotkeyText") { FallbackValue = "" }
+                            [!TextBlock.TextProperty] = new Binding("Selected.Hotkey") { FallbackValue = "" }
                         }
                     }
                 }
@@ -213,7 +213,7 @@ public sealed partial class SceneManagerWindow : Window
                 Orientation = Orientation.Horizontal,
                 Spacing = 12,
                 Margin = new Thickness(2, 7, 0, 0),
-                [!Visual.IsVisibleProperty] = new Binding("HasMultipleSegments"),
+                [!Visual.IsVisibleProperty] = new Binding("HasVariantSegments"),
                 Children =
                 {
                     new TextBlock
@@ -222,21 +222,21 @@ public sealed partial class SceneManagerWindow : Window
                         // single-segment scene never offers per-segment edit or remove.
                         Classes = { "caption" },
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!TextBlock.TextProperty] = new Binding("SelectedSegmentDescription")
+                        [!TextBlock.TextProperty] = new Binding("SelectedSegmentWindowText")
                     },
                     new Button
                     {
                         Classes = { "seg-link" },
                         Content = "Edit…",
                         [!Button.CommandProperty] = new Binding("EditSegmentCommand"),
-                        [!Visual.IsVisibleProperty] = new Binding("IsSegmentSelected")
+                        [!Visual.IsVisibleProperty] = new Binding("SelectedSegmentIsVariant")
                     },
                     new Button
                     {
                         Classes = { "seg-link" },
                         Content = "Remove segment",
                         [!Button.CommandProperty] = new Binding("RemoveSegmentCommand"),
-                        [!Visual.IsVisibleProperty] = new Binding("IsSegmentSelected")
+                        [!Visual.IsVisibleProperty] = new Binding("SelectedSegmentIsVariant")
                     }
                 }
             },
@@ -244,7 +244,7 @@ public sealed partial class SceneManagerWindow : Window
             {
                 [DockPanel.DockProperty] = Dock.Top,
                 Classes = { "setting-row", "scene-preview" },
-                [!Visual.IsVisibleProperty] = new Binding("IsPreviewing"),
+                [!Visual.IsVisibleProperty] = new Binding("IsDirty"),
                 Child = new Grid
                 {
                     ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto"),
@@ -265,14 +265,14 @@ public sealed partial class SceneManagerWindow : Window
                         {
                             [Grid.ColumnProperty] = 1,
                             Content = "Cancel",
-                            [!Button.CommandProperty] = new Binding("CancelPreviewCommand")
+                            [!Button.CommandProperty] = new Binding("CancelEditsCommand")
                         },
                         new Button
                         {
                             [Grid.ColumnProperty] = 2,
                             Classes = { "accent" },
                             Content = "Save scene",
-                            [!Button.CommandProperty] = new Binding("SaveSceneCommand")
+                            [!Button.CommandProperty] = new Binding("SaveCommand")
                         }
                     }
                 }
@@ -297,17 +297,17 @@ public sealed partial class SceneManagerWindow : Window
                                 // The "danger" class only styles the button. Any confirmation
                                 // before deleting is up to the bound command.
                                 Classes = { "danger" },
-                                [!Button.CommandProperty] = new Binding("DeleteSceneCommand"),
+                                [!Button.CommandProperty] = new Binding("DeleteSelectedCommand"),
                                 Content = IconLabel("delete", "Delete")
                             },
                             new Button
                             {
-                                [!Button.CommandProperty] = new Binding("DuplicateSceneCommand"),
+                                [!Button.CommandProperty] = new Binding("DuplicateSelectedCommand"),
                                 Content = IconLabel("copy", "Duplicate")
                             },
                             new Button
                             {
-                                [!Button.CommandProperty] = new Binding("RenameSceneCommand"),
+                                [!Button.CommandProperty] = new Binding("RenameSelectedCommand"),
                                 Content = IconLabel("edit", "Rename")
                             }
                         }
@@ -322,14 +322,14 @@ public sealed partial class SceneManagerWindow : Window
                             {
                                 // Changing the shortcut updates the hotkey badge through
                                 // SelectedScene.HasHotkey and HotkeyText.
-                                [!Button.CommandProperty] = new Binding("ChangeHotkeyCommand"),
+                                [!Button.CommandProperty] = new Binding("ChangeShortcutCommand"),
                                 Content = IconLabel("keyboard", "Change shortcut")
                             },
                             new Button
                             {
                                 Classes = { "accent" },
                                 Content = "Apply scene",
-                                [!Button.CommandProperty] = new Binding("ApplySceneCommand")
+                                [!Button.CommandProperty] = new Binding("ApplySelectedCommand")
                             }
                         }
                     }
@@ -349,7 +349,7 @@ public sealed partial class SceneManagerWindow : Window
                             // only when ShowAllMonitors is true, and the per-monitor rows follow
                             // below it.
                             Classes = { "setting-row", "scene-monitor" },
-                            [!Visual.IsVisibleProperty] = new Binding("ShowAllMonitors"),
+                            [!Visual.IsVisibleProperty] = new Binding("ShowMasterCard"),
                             Child = new Grid
                             {
                                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -401,8 +401,8 @@ public sealed partial class SceneManagerWindow : Window
                                                     }
                                                 }
                                             },
-                                            SceneControlRow("Brightness", "AllBrightnessMaximum", "AllBrightness", "AllBrightnessText"),
-                                            SceneControlRow("Contrast", "AllContrastMaximum", "AllContrast", "AllContrastText")
+                                            SceneControlRow("Brightness", "MasterBrightnessMaximum", "MasterBrightness", "MasterBrightnessLabel"),
+                                            SceneControlRow("Contrast", "MasterContrastMaximum", "MasterContrast", "MasterContrastLabel")
                                         }
                                     }
                                 }

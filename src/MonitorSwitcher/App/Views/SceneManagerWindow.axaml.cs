@@ -30,7 +30,7 @@ public sealed partial class SceneManagerWindow : Window
 
     public SceneManagerWindow()
     {
-        InitializeComponent();
+        InitializeLayout();
     }
 
     /// <summary>
