@@ -7,7 +7,7 @@ using System.Text.Json.Serialization;
 namespace MonitorSwitcher.Core.Interop;
 
 /// <summary>The simulated desktop: monitors, the active configuration and shell settings.</summary>
-internal static class Win32Host
+internal static partial class Win32Host
 {
     public const string StateVariable = "MONITORSWITCHER_WIN32_STATE";
 
@@ -85,6 +85,9 @@ internal sealed class HostState
 
     /// <summary>SystemUsesLightTheme of the taskbar.</summary>
     public bool LightTaskbar { get; set; }
+
+    /// <summary>The Run key is locked by policy: writes are refused with access denied.</summary>
+    public bool RunKeyLocked { get; set; }
 
     /// <summary>Work area of the primary monitor, in physical pixels, for popups.</summary>
     public int WorkAreaBottomInset { get; set; } = 48;

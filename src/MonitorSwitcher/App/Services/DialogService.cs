@@ -76,7 +76,7 @@ public sealed class DialogService(IClassicDesktopStyleApplicationLifetime deskto
         {
             Width = 1,
             Height = 1,
-            SystemDecorations = SystemDecorations.None,
+            WindowDecorations = WindowDecorations.None,
             ShowInTaskbar = false,
             WindowStartupLocation = WindowStartupLocation.CenterScreen,
         };

@@ -131,6 +131,8 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
 
     public bool HasSelection => Selected is not null;
 
+    public bool HasScenes => Scenes.Count > 0;
+
     /// <summary>The empty state between seeing the scene list and a scene being chosen.</summary>
     public bool ShowEmptyState => !IsLoading && Selected is null;
 

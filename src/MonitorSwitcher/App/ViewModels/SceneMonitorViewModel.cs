@@ -42,14 +42,18 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
 
     /// <summary>A connected monitor, read live over DDC/CI at `session`.</summary>
     public SceneMonitorViewModel(
-        IDdcSession session,
         DdcMonitor monitor,
+        IDdcSession session,
+        IReadOnlyDictionary<byte, DdcVcpReadResult> current,
         SceneMonitorSettings? stored,
-        Action changed)
+        Action changed,
+        IReadOnlyList<string> installedIccProfiles)
     {
         this.session = session;
         this.monitor = monitor;
         this.changed = changed;
+        // Filling the controls below shows the stored values; it neither writes nor marks dirty.
+        suppressWrites = true;
         Name = monitor.DisplayName;
         IsConnected = true;
 
@@ -67,10 +71,9 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
 
         ColorPresetChoices = BuildChoices(caps, 0x14);
         PictureModeChoices = BuildChoices(caps, 0xDC);
-        IccProfileChoices = DisplayIccProfiles.ForDevice(monitor.FriendlyName);
+        IccProfileChoices = installedIccProfiles;
 
         // Seed each control from what the monitor reports now.
-        var current = session.ReadVcp(monitor, caps.SupportedVcps.Where(code => code is 0x10 or 0x12 or 0x14 or 0xDC).ToList());
 
         InitializeControl(0x10, current, stored?.brightness,
             (value, max) => { BrightnessMaximum = max; Brightness = value; },
@@ -79,12 +82,12 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
             (value, max) => { ContrastMaximum = max; Contrast = value; },
             include => IncludeContrast = include);
 
-        if (SelectedColorPreset != null && stored?.colorPreset is { } presetValue)
-            SelectedColorPreset = FindChoice(ColorPresetChoices, presetValue);
+        InitializeControl(0x14, current, stored?.colorPreset,
+            (value, _) => SelectedColorPreset = FindChoice(ColorPresetChoices, (uint)value), _ => { });
         IncludeColorPreset = stored?.colorPreset != null;
 
-        if (SelectedPictureMode != null && stored?.pictureMode is { } modeValue)
-            SelectedPictureMode = FindChoice(PictureModeChoices, modeValue);
+        InitializeControl(0xDC, current, stored?.pictureMode,
+            (value, _) => SelectedPictureMode = FindChoice(PictureModeChoices, (uint)value), _ => { });
         IncludePictureMode = stored?.pictureMode != null;
 
         if (IccProfileChoices.Count > 0)
@@ -98,6 +101,7 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
             // back.
             IncludeIccProfile = stored?.iccProfile != null;
         }
+        suppressWrites = false;
     }
 
     /// <summary>A monitor the scene stored settings for but that's not connected: listed, not editable.</summary>
@@ -130,13 +134,13 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
     public bool SupportsColorPreset { get; }
     public bool SupportsPictureMode { get; }
 
-    public IReadOnlyList<VcpChoice> ColorPresetChoices { get; }
-    public IReadOnlyList<VcpChoice> PictureModeChoices { get; }
+    public IReadOnlyList<VcpChoice> ColorPresetChoices { get; } = Array.Empty<VcpChoice>();
+    public IReadOnlyList<VcpChoice> PictureModeChoices { get; } = Array.Empty<VcpChoice>();
 
     public bool HasColorPresetChoices => SupportsColorPreset && ColorPresetChoices.Count > 0;
     public bool HasPictureModeChoices => SupportsPictureMode && PictureModeChoices.Count > 0;
 
-    public IReadOnlyList<string> IccProfileChoices { get; }
+    public IReadOnlyList<string> IccProfileChoices { get; } = Array.Empty<string>();
     public bool HasIccProfileChoices => IccProfileChoices.Count > 0;
 
     /// <summary>Whether the scene applies this profile to the monitor.</summary>

@@ -11,7 +11,7 @@ public sealed class SceneSegmentViewModel : ObservableObject
 {
     private bool isCurrent;
 
-    public SceneSegmentViewModel(bool isBase, string name, string from, string until, SceneMonitorSettings[] buffer)
+    public SceneSegmentViewModel(bool isBase, string? name, string? from, string? until, SceneMonitorSettings[] buffer)
     {
         // Only the buffer is checked for null; name, from and until are stored as given and may be
         // empty.
@@ -26,11 +26,11 @@ public sealed class SceneSegmentViewModel : ObservableObject
     /// <summary>The catch-all — applies outside every window.</summary>
     public bool IsBase { get; }
 
-    public string VariantName { get; private set; }
+    public string? VariantName { get; private set; }
 
-    public string From { get; private set; }
+    public string? From { get; private set; }
 
-    public string Until { get; private set; }
+    public string? Until { get; private set; }
 
     /// <summary>Whether this is the segment the scene is applying right now.</summary>
     public bool IsCurrent
@@ -57,7 +57,7 @@ public sealed class SceneSegmentViewModel : ObservableObject
     /// Name, From and Until raise no notification of their own, so only Label and WindowText
     /// refresh; bindings to the raw values stay stale.
     /// </summary>
-    public void Update(string name, string from, string until)
+    public void Update(string? name, string? from, string until)
     {
         VariantName = name;
         From = from;

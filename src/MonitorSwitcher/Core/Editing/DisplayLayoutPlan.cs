@@ -33,40 +33,41 @@ public sealed class DisplayLayoutPlan
     public static DisplayLayoutPlan FromSnapshot(DisplaySystemSnapshot snapshot)
     {
         ArgumentNullException.ThrowIfNull(snapshot);
-        var planned = new List<PlannedDisplay>();
-        foreach (SnapshotDisplay source in snapshot.Displays)
+        var planned = snapshot.Displays.Select(Planned).ToList();
+        // Displays showing one source form a clone, named after its first member.
+        foreach (var clone in planned.Where(d => d.IsActive).GroupBy(d => d.Source.SourceGroup).Where(g => g.Count() > 1))
         {
-            var display = new PlannedDisplay(source)
+            foreach (PlannedDisplay member in clone)
             {
-                IsActive = source.IsActive,
-                X = source.IsActive ? source.X : 0,
-                Y = source.IsActive ? source.Y : 0,
-                IsPrimary = source.IsActive && source.X == 0 && source.Y == 0,
-                Rotation = source.Rotation,
-                ScalePercent = source.Scale?.CurrentPercent,
-                HdrEnabled = source.HdrEnabled,
-            };
-            if (source.IsActive && source.Width > 0)
-            {
-                (display.Width, display.Height, display.RefreshHz) = (source.Width, source.Height, source.RefreshHz);
+                member.CloneGroupKey = clone.First().Key;
             }
-            else
-            {
-                // An inactive display keeps the mode extending it would give.
-                SetMode(display, PreferredSize(source));
-            }
-            if (source.IsActive)
-            {
-                // Displays showing one source form a clone, named after its first member.
-                SnapshotDisplay first = snapshot.Displays.First(d => d.IsActive && d.SourceGroup == source.SourceGroup);
-                if (snapshot.Displays.Count(d => d.IsActive && d.SourceGroup == source.SourceGroup) > 1)
-                {
-                    display.CloneGroupKey = first.Key;
-                }
-            }
-            planned.Add(display);
         }
         return new DisplayLayoutPlan(planned);
+    }
+
+    /// <summary>A display as captured, on its own (clones are joined by the caller).</summary>
+    internal static PlannedDisplay Planned(SnapshotDisplay source)
+    {
+        var display = new PlannedDisplay(source)
+        {
+            IsActive = source.IsActive,
+            X = source.IsActive ? source.X : 0,
+            Y = source.IsActive ? source.Y : 0,
+            IsPrimary = source.IsActive && source.X == 0 && source.Y == 0,
+            Rotation = source.Rotation,
+            ScalePercent = source.Scale?.CurrentPercent,
+            HdrEnabled = source.HdrEnabled,
+        };
+        if (source.IsActive && source.Width > 0)
+        {
+            (display.Width, display.Height, display.RefreshHz) = (source.Width, source.Height, source.RefreshHz);
+        }
+        else
+        {
+            // An inactive display keeps the mode extending it would give.
+            SetMode(display, PreferredSize(source));
+        }
+        return display;
     }
 
     /// <summary>Moves a display (with its clone partners) and snaps it against the others.</summary>
@@ -332,21 +333,34 @@ public sealed class DisplayLayoutPlan
             ? source.Modes.OrderByDescending(m => (long)m.Width * m.Height).Select(m => (m.Width, m.Height)).First()
             : null);
 
+    /// <summary>Moves every display to where <see cref="Arrange"/> puts it.</summary>
+    private void Settle(string? movedGroup)
+    {
+        EnsurePrimary();
+        foreach (var (display, at) in Arrange(movedGroup))
+        {
+            (display.X, display.Y) = at;
+        }
+    }
+
+    /// <summary>The position of every active display as Windows needs them (what apply and save send).</summary>
+    internal IReadOnlyDictionary<string, (int X, int Y)> SettledPositions() =>
+        Arrange(null).ToDictionary(p => p.Display.Key, p => p.At);
+
     /// <summary>
     /// Lays the desktops out the way Windows needs them: the primary first, then each other desktop
     /// (the one just moved last) at the place nearest to where it is that touches those already
     /// placed along an edge without overlapping them; finally all are shifted so the primary sits at
-    /// 0,0.
+    /// 0,0. A layout that already is one stays as it is.
     /// </summary>
-    private void Settle(string? movedGroup)
+    private List<(PlannedDisplay Display, (int X, int Y) At)> Arrange(string? movedGroup)
     {
-        EnsurePrimary();
         var groups = displays.Where(d => d.IsActive).GroupBy(GroupOf)
             .Select(g => new Desk(g.Key, g.ToList()))
             .ToList();
         if (groups.Count == 0)
         {
-            return;
+            return [];
         }
         Desk primary = groups.Find(g => g.Members.Any(m => m.IsPrimary)) ?? groups[0];
         Desk? moved = groups.Find(g => g.Key == movedGroup);
@@ -371,13 +385,9 @@ public sealed class DisplayLayoutPlan
         }
 
         (int dx, int dy) = (-primary.Rect.X, -primary.Rect.Y);
-        foreach (Desk group in groups)
-        {
-            foreach (PlannedDisplay member in group.Members)
-            {
-                (member.X, member.Y) = (group.Rect.X + dx, group.Rect.Y + dy);
-            }
-        }
+        return groups
+            .SelectMany(g => g.Members.Select(m => (m, (g.Rect.X + dx, g.Rect.Y + dy))))
+            .ToList();
     }
 
     /// <summary>The position nearest to <paramref name="wanted"/> that touches a placed rectangle along

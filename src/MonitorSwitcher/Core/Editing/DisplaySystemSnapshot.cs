@@ -55,13 +55,12 @@ public sealed class SnapshotDisplay
     /// <summary>Displays showing one desktop (a clone) share this; -1 when inactive.</summary>
     internal long SourceGroup { get; init; } = -1;
 
+    internal CCDWrapper.LUID AdapterId { get; init; }
+
     internal uint TargetId { get; init; }
 
+    /// <summary>The source it shows (the profile's one for a missing monitor).</summary>
     internal uint SourceId { get; init; }
-
-    internal uint AdapterLowPart { get; init; }
-
-    internal int AdapterHighPart { get; init; }
 }
 
 /// <summary>One mode a display offers.</summary>

@@ -2,5 +2,7 @@ namespace MonitorSwitcher.Core.Interop;
 
 public static class SendMessageAPI
 {
-    public static bool PostMessage(nint hwnd, int msg, nint wParam, nint lParam) => throw new NotImplementedException();
+    /// <summary>Queues a message (HWND_BROADCAST reaches every top-level window) without waiting.</summary>
+    public static bool PostMessage(nint hwnd, int msg, nint wParam, nint lParam) =>
+        NativeMethods.PostMessageW(hwnd, (uint)msg, wParam, lParam);
 }

@@ -14,9 +14,9 @@ public sealed class SceneVariant
 {
     public string? name { get; set; }
 
-    public string from { get; set; } = string.Empty;
+    public string? from { get; set; }
 
-    public string until { get; set; } = string.Empty;
+    public string? until { get; set; }
 
     public SceneMonitorSettings[] monitors { get; set; } = [];
 }
