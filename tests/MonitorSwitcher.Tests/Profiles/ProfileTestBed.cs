@@ -26,10 +26,10 @@ internal sealed class ProfileTestBed : IDisposable
     public readonly List<string> Balloons = [];
     public bool ShutDown;
 
-    public ProfileTestBed([CallerFilePath] string source = "")
+    public ProfileTestBed()
     {
         string state = Path.Combine(Folder, "win32-state.json");
-        File.Copy(Path.Combine(source, "../../../../stubs/Win32/default-state.json"), state);
+        File.Copy(DefaultState(), state);
         Win32Host.Load(state);
         Profiles = new ProfileService(Path.Combine(Folder, "Profiles"), new SceneApplierSpy(this));
         LastApplied = new LastAppliedProfileStore(Folder);
@@ -79,6 +79,9 @@ internal sealed class ProfileTestBed : IDisposable
         (name, reason) => Balloons.Add($"Could not apply '{name}': {reason}"),
         (name, note) => Balloons.Add($"Applied '{name}' with a note: {note}"),
         _ => { });
+
+    private static string DefaultState([CallerFilePath] string self = "") =>
+        Path.Combine(self, "../../../../stubs/Win32/default-state.json");
 
     public void Dispose()
     {
