@@ -280,6 +280,23 @@ public static partial class CCDWrapper
         }
     }
 
+    internal static int DisplayConfigGetDeviceInfo(ref DisplayConfigTargetPreferredMode requestPacket)
+    {
+        lock (Win32Host.Sync)
+        {
+            var monitor = TargetOf(requestPacket.Header, DisplayConfigDeviceInfoType.GET_TARGET_PREFERRED_MODE, Marshal.SizeOf<DisplayConfigTargetPreferredMode>());
+            if (monitor is not { Connected: true, PreferredMode: { } preferred })
+            {
+                return ErrorInvalidParameter;
+            }
+
+            requestPacket.Width = preferred.Width;
+            requestPacket.Height = preferred.Height;
+            requestPacket.TargetMode = Signal(preferred.Width, preferred.Height, preferred.RefreshHz);
+            return ErrorSuccess;
+        }
+    }
+
     internal static int DisplayConfigSetDeviceInfo(ref DisplayConfigSetAdvancedColorState setPacket)
     {
         lock (Win32Host.Sync)
@@ -323,6 +340,42 @@ public static partial class CCDWrapper
         }
     }
 
+    /// <summary>The modes of the monitor an active source drives, in its current orientation; -1 is the current mode.</summary>
+    internal static bool EnumDisplaySettingsW(string? deviceName, int modeNum, ref DevMode devMode)
+    {
+        const string Prefix = @"\\.\DISPLAY";
+        lock (Win32Host.Sync)
+        {
+            var path = deviceName is not null && deviceName.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase)
+                && uint.TryParse(deviceName[Prefix.Length..], out uint number)
+                    ? Win32Host.State.Paths.Find(p => p.SourceId == number - 1 && Win32Host.Monitor(p.TargetId) is { Connected: true })
+                    : null;
+            if (path is null || modeNum < -1)
+            {
+                return false;
+            }
+
+            var monitor = Win32Host.Monitor(path.TargetId)!;
+            SimMode? mode = modeNum == -1
+                ? new SimMode { Width = path.Width, Height = path.Height, RefreshHz = path.RefreshHz }
+                : monitor.Modes.ElementAtOrDefault(modeNum);
+            if (mode is null)
+            {
+                return false;
+            }
+
+            bool portrait = path.Rotation is 2 or 4;
+            devMode.DeviceName = deviceName![4..];
+            devMode.Fields = 0x80 | 0x40000 | 0x80000 | 0x100000 | 0x400000;
+            devMode.DisplayOrientation = path.Rotation - 1;
+            devMode.BitsPerPel = 32;
+            devMode.PelsWidth = portrait ? mode.Height : mode.Width;
+            devMode.PelsHeight = portrait ? mode.Width : mode.Height;
+            devMode.DisplayFrequency = mode.RefreshHz;
+            return true;
+        }
+    }
+
     internal static int FormatMessageW(int flags, IntPtr source, int messageId, int languageId, char[] buffer, int size, IntPtr arguments)
     {
         if (!SystemMessages.TryGetValue(messageId, out string? text) || text.Length + 2 > Math.Min(size, buffer.Length))
@@ -360,26 +413,12 @@ public static partial class CCDWrapper
                 lit.Add(monitor);
                 var adapter = AdapterOf(monitor);
                 bool portrait = path.Rotation is 2 or 4;
-                uint totalWidth = path.Width + 160;
-                uint totalHeight = path.Height + 41;
                 modes.Add(new DisplayConfigModeInfo
                 {
                     InfoType = DisplayConfigModeInfoType.TARGET,
                     Id = monitor.TargetId,
                     AdapterId = adapter,
-                    TargetMode = new DisplayConfigTargetMode
-                    {
-                        TargetVideoSignalInfo = new DisplayConfigVideoSignalInfo
-                        {
-                            PixelRate = (ulong)totalWidth * totalHeight * path.RefreshHz,
-                            HSyncFreq = new DisplayConfigRational { Numerator = totalHeight * path.RefreshHz, Denominator = 1 },
-                            VSyncFreq = new DisplayConfigRational { Numerator = path.RefreshHz * 1000, Denominator = 1000 },
-                            ActiveSize = new DisplayConfig2DRegion { Cx = path.Width, Cy = path.Height },
-                            TotalSize = new DisplayConfig2DRegion { Cx = totalWidth, Cy = totalHeight },
-                            VideoStandard = 255,
-                            ScanLineOrdering = DisplayConfigScanLineOrdering.PROGRESSIVE,
-                        },
-                    },
+                    TargetMode = Signal(path.Width, path.Height, path.RefreshHz),
                 });
                 uint targetIndex = (uint)modes.Count - 1;
                 if (!sourceModes.TryGetValue((adapter, path.SourceId), out uint sourceIndex))
@@ -417,6 +456,26 @@ public static partial class CCDWrapper
         }
 
         return (paths, modes);
+    }
+
+    /// <summary>A plausible timing for a mode (blanking of 160 by 41 lines).</summary>
+    private static DisplayConfigTargetMode Signal(uint width, uint height, uint hz)
+    {
+        uint totalWidth = width + 160;
+        uint totalHeight = height + 41;
+        return new DisplayConfigTargetMode
+        {
+            TargetVideoSignalInfo = new DisplayConfigVideoSignalInfo
+            {
+                PixelRate = (ulong)totalWidth * totalHeight * hz,
+                HSyncFreq = new DisplayConfigRational { Numerator = totalHeight * hz, Denominator = 1 },
+                VSyncFreq = new DisplayConfigRational { Numerator = hz * 1000, Denominator = 1000 },
+                ActiveSize = new DisplayConfig2DRegion { Cx = width, Cy = height },
+                TotalSize = new DisplayConfig2DRegion { Cx = totalWidth, Cy = totalHeight },
+                VideoStandard = 255,
+                ScanLineOrdering = DisplayConfigScanLineOrdering.PROGRESSIVE,
+            },
+        };
     }
 
     private static DisplayConfigPathInfo NewPath(SimMonitor monitor, uint sourceId, uint sourceIndex, uint targetIndex, DisplayConfigRotation rotation, uint hz, uint flags)

@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
-using Avalonia.VisualTree;
 using MonitorSwitcher.App.ViewModels;
 
 namespace MonitorSwitcher.App.Views;
@@ -206,18 +205,15 @@ public sealed partial class ProfileEditorWindow : Window
             return;
         }
 
-        ArrangementItem? item = (e.Source as Visual)?.GetSelfAndVisualAncestors()
-            .OfType<Border>()
-            .Select(b => b.Tag)
-            .OfType<ArrangementItem>()
-            .FirstOrDefault();
-        if (item is null)
+        // The topmost tile under the pointer; tiles are drawn back to front.
+        Point point = e.GetPosition(ArrangementCanvas);
+        if (tiles.Values.LastOrDefault(t => t.Bounds.Contains(point))?.Tag is not ArrangementItem item)
         {
             return;
         }
 
         pressedItem = item;
-        pressPoint = e.GetPosition(ArrangementCanvas);
+        pressPoint = point;
         dragging = false;
         // The canvas holds the capture: selecting rebuilds the tiles, so the pressed Border goes.
         e.Pointer.Capture(ArrangementCanvas);

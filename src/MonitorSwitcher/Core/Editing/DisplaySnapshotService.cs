@@ -35,7 +35,9 @@ public sealed class DisplaySnapshotService : IDisplaySnapshotService
                 continue;
             }
             var hdr = CCDWrapper.GetHdr(target.AdapterId, target.Id);
-            var preferred = DisplayModes.Preferred(target.AdapterId, target.Id);
+            var preferred = CCDWrapper.GetPreferredMode(target.AdapterId, target.Id) is { } best
+                ? new DisplayMode(best.Width, best.Height, best.RefreshHz)
+                : null;
             int index = Array.FindIndex(active, p => p.TargetInfo.AdapterId == target.AdapterId && p.TargetInfo.Id == target.Id);
             if (index < 0)
             {
@@ -58,7 +60,9 @@ public sealed class DisplaySnapshotService : IDisplaySnapshotService
             var source = path.SourceInfo;
             var (x, y, size, hz) = ActiveMode(path, modes);
             string? gdiName = CCDWrapper.GetSourceGdiName(source.AdapterId, source.Id);
-            var listed = DisplayModes.ForSource(gdiName);
+            var listed = gdiName is null
+                ? []
+                : CCDWrapper.ListModes(gdiName).Select(m => new DisplayMode(m.Width, m.Height, m.RefreshHz)).ToList();
             var scale = CCDWrapper.GetScale(source.AdapterId, source.Id);
             lit.Add(new SnapshotDisplay
             {

@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 namespace MonitorSwitcher.Core.Interop;
 
-/// <summary>The user32 CCD calls and kernel32's FormatMessageW.</summary>
+/// <summary>The user32 CCD calls, EnumDisplaySettingsW and kernel32's FormatMessageW.</summary>
 public static partial class CCDWrapper
 {
     [DllImport("user32.dll")]
@@ -38,10 +38,17 @@ public static partial class CCDWrapper
     internal static extern int DisplayConfigGetDeviceInfo(ref DisplayConfigSourceDpiScaleGet requestPacket);
 
     [DllImport("user32.dll")]
+    internal static extern int DisplayConfigGetDeviceInfo(ref DisplayConfigTargetPreferredMode requestPacket);
+
+    [DllImport("user32.dll")]
     internal static extern int DisplayConfigSetDeviceInfo(ref DisplayConfigSetAdvancedColorState setPacket);
 
     [DllImport("user32.dll")]
     internal static extern int DisplayConfigSetDeviceInfo(ref DisplayConfigSourceDpiScaleSet setPacket);
+
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    internal static extern bool EnumDisplaySettingsW(string? deviceName, int modeNum, ref DevMode devMode);
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     internal static extern int FormatMessageW(
