@@ -1,7 +1,6 @@
 // Stand-in for the Windows shell around the program: its windows and their messages, registered
 // hotkeys, notification-area icons, device notifications, event objects and the registry keys the
 // program reads. Commands on standard input (or Command from tests) play the user's part.
-using System.Runtime.InteropServices;
 using MonitorSwitcher.Core.Hotkeys;
 using static MonitorSwitcher.Core.Interop.ShellConstants;
 

@@ -2,7 +2,6 @@
 // declarations in this folder. Its state is a JSON file (MONITORSWITCHER_WIN32_STATE, else the
 // default-state.json copied beside the program); every change is written back to that file.
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace MonitorSwitcher.Core.Interop;
 

@@ -3,7 +3,6 @@ using MonitorSwitcher.Core.Editing;
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Core.Profiles;
 using MonitorSwitcher.Tests.Profiles;
-using Xunit;
 namespace MonitorSwitcher.Tests.Editing;
 
 /// <summary>The profile editor's jobs through its view model, with the real services on the stand-in desktop

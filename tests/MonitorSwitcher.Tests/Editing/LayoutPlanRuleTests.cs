@@ -1,7 +1,6 @@
 using MonitorSwitcher.Core.Editing;
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Tests.Profiles;
-using Xunit;
 namespace MonitorSwitcher.Tests.Editing;
 
 /// <summary>The plan's rules on a made-up capture: A 1920×1080 at 0,0 and B 1920×1080 at 1920,0 lit, C unlit.</summary>

@@ -2,7 +2,6 @@ using System.Runtime.CompilerServices;
 using MonitorSwitcher.Core.Hotkeys;
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Core.Startup;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Interop;
 

@@ -2,7 +2,6 @@ using MonitorSwitcher.App.ViewModels;
 using MonitorSwitcher.Core.Hotkeys;
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Core.Profiles;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Profiles;
 

@@ -1,6 +1,5 @@
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Core.Profiles;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Profiles;
 

@@ -8,7 +8,6 @@ using MonitorSwitcher.Core.Scenes;
 using MonitorSwitcher.Core.Services;
 using MonitorSwitcher.Core.Startup;
 using MonitorSwitcher.Core.Updates;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Profiles;
 

@@ -1,9 +1,6 @@
-using MonitorSwitcher.App.ViewModels;
 using MonitorSwitcher.Core.Hotkeys;
-using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Core.Scenes;
 using MonitorSwitcher.Core.Services;
-using Xunit;
 using static MonitorSwitcher.Tests.Scenes.SceneTestBed;
 
 namespace MonitorSwitcher.Tests.Scenes;

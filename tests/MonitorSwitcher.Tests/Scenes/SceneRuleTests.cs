@@ -1,6 +1,5 @@
 using MonitorSwitcher.Core.Ddc;
 using MonitorSwitcher.Core.Scenes;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Scenes;
 

@@ -1,6 +1,5 @@
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Core.Scenes;
-using Xunit;
 using static MonitorSwitcher.Tests.Scenes.SceneTestBed;
 
 namespace MonitorSwitcher.Tests.Scenes;

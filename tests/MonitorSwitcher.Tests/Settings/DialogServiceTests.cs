@@ -9,7 +9,6 @@ using MonitorSwitcher.App.Services;
 using MonitorSwitcher.App.Views;
 using MonitorSwitcher.Core.Hotkeys;
 using MonitorSwitcher.Core.Services;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Settings;
 

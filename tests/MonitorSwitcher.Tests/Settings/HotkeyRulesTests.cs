@@ -1,7 +1,6 @@
 using Avalonia.Input;
 using MonitorSwitcher.App.Services;
 using MonitorSwitcher.Core.Hotkeys;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Settings;
 

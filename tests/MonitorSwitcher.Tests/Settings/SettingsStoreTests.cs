@@ -1,7 +1,6 @@
 using MonitorSwitcher.Core.Configuration;
 using MonitorSwitcher.Core.Hotkeys;
 using MonitorSwitcher.Core.Scenes;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Settings;
 

@@ -4,7 +4,6 @@ using System.Text.Json;
 using MonitorSwitcher.Core.Configuration;
 using MonitorSwitcher.Core.Updates;
 using UpdateServer;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Updates;
 

@@ -1,6 +1,5 @@
 using MonitorSwitcher.App.Services;
 using MonitorSwitcher.Core.Updates;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Updates;
 

@@ -12,7 +12,6 @@ using MonitorSwitcher.Core.Editing;
 using MonitorSwitcher.Core.Interop;
 using MonitorSwitcher.Tests.Profiles;
 using MonitorSwitcher.Tests.Scenes;
-using Xunit;
 
 namespace MonitorSwitcher.Tests.Views;
 

@@ -113,9 +113,6 @@ internal sealed class DdcSession : IDdcSession
         }
     }
 
-    public IReadOnlyDictionary<byte, DdcVcpReadResult> ReadVcp(DdcMonitor monitor, List<byte> codes)
-        => codes.Distinct().ToDictionary(code => code, code => TryRead(monitor, code));
-
     public DdcSetResult TrySet(DdcMonitor monitor, byte code, uint value)
     {
         lock (monitor.Sync)

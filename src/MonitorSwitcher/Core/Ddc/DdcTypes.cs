@@ -37,8 +37,6 @@ public interface IDdcSession : IDisposable
 
     DdcVcpReadResult TryRead(DdcMonitor monitor, byte code);
 
-    IReadOnlyDictionary<byte, DdcVcpReadResult> ReadVcp(DdcMonitor monitor, List<byte> codes);
-
     DdcSetResult TrySet(DdcMonitor monitor, byte code, uint value);
 }
 
