@@ -114,16 +114,7 @@ public sealed class DisplayEditingService : IDisplayEditingService
                 ScalePercent = display.ScalePercent,
                 HdrEnabled = display.Source.HdrSupported ? display.HdrEnabled : null,
             }).ToList();
-            ProfileDocument? existing = File.Exists(profilePath) ? ProfileFile.TryRead(profilePath) : null;
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(profilePath))!);
-            ProfileFile.Write(profilePath, new ProfileDocument
-            {
-                Paths = paths,
-                Modes = modes,
-                Displays = displays,
-                AutoApply = existing?.AutoApply ?? true,
-                SceneName = existing?.SceneName,
-            });
+            ProfileFile.WriteLayout(profilePath, paths, modes, displays);
             return true;
         }
         catch (Exception ex) when (ex is Win32Exception or IOException or UnauthorizedAccessException)

@@ -86,6 +86,26 @@ public static class ProfileFile
         File.WriteAllText(path, JsonSerializer.Serialize(document, Options));
     }
 
+    /// <summary>Writes a layout as the profile at <paramref name="path"/>; saving over a profile keeps
+    /// the auto-apply choice and scene made for it.</summary>
+    public static void WriteLayout(
+        string path,
+        CCDWrapper.DisplayConfigPathInfo[] paths,
+        CCDWrapper.DisplayConfigModeInfo[] modes,
+        List<ProfileDisplay> displays)
+    {
+        ProfileDocument? existing = File.Exists(path) ? TryRead(path) : null;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+        Write(path, new ProfileDocument
+        {
+            Paths = paths,
+            Modes = modes,
+            Displays = displays,
+            AutoApply = existing?.AutoApply ?? true,
+            SceneName = existing?.SceneName,
+        });
+    }
+
     /// <summary>The <see cref="ProfileDisplay"/> of each target of the paths, as Windows reports it now.</summary>
     public static List<ProfileDisplay> DescribeTargets(IEnumerable<CCDWrapper.DisplayConfigPathInfo> paths)
     {
