@@ -125,6 +125,7 @@ public sealed class EditorJobTests
         await editor.ApplyCommand.ExecuteAsync(null);
 
         Assert.Equal([(4352u, 0u, 0, 0, 2560u, 1440u, 60u), (4353u, 0u, 0, 0, 2560u, 1440u, 144u)], Lit());
+        Assert.Equal("1|2", Assert.Single(editor.Arrangement.Items).Label);
         Assert.Equal("error: The display arrangement is active, but the 200% scale of DELL U2720Q could not be applied or saved.", bed.Dialogs.Shown[1]);
     }
 

@@ -83,6 +83,7 @@ public sealed class SceneServiceJobTests
         bed.Scenes.Save(new Scene(), "Work");
         bed.Scenes.Save(new Scene { monitors = [Entry(Dell, brightness: 30)] }, "Film");
         bed.Scenes.Save(new Scene(), "Work");
+        Assert.Equal(["Work", "Film"], bed.Scenes.GetSceneNames());
 
         Assert.True(bed.Scenes.Rename("Work", "Office"));
         Assert.True(bed.Scenes.Duplicate("Film", "Film 2"));

@@ -34,7 +34,8 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
     /// <summary>A monitor stored in a scene but not connected now: shown only, never editable.</summary>
     private readonly SceneMonitorSettings? offlineSettings;
 
-    /// <summary>True while restoring originals on cancel: keeps the tweaks from re-marking the editor dirty.</summary>
+    /// <summary>True while the constructor fills the controls and while restoring originals on cancel: keeps
+    /// those changes from writing to the monitor or marking the editor dirty.</summary>
     private bool suppressWrites;
 
     /// <summary>What the scene stored, described for the user when the monitor isn't connected.</summary>
@@ -74,7 +75,6 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
         IccProfileChoices = installedIccProfiles;
 
         // Seed each control from what the monitor reports now.
-
         InitializeControl(0x10, current, stored?.brightness,
             (value, max) => { BrightnessMaximum = max; Brightness = value; },
             include => IncludeBrightness = include);

@@ -157,7 +157,7 @@ public sealed partial class SceneManagerWindow : Window
                         {
                             new TextBlock
                             {
-                                // When SelectedScene is null the path cannot resolve. The fallback
+                                // When Selected is null the path cannot resolve. The fallback
                                 // shows empty text instead of a binding error value.
                                 Classes = { "title" },
                                 [!TextBlock.TextProperty] = new Binding("Selected.Name") { FallbackValue = "" }
@@ -321,7 +321,7 @@ public sealed partial class SceneManagerWindow : Window
                             new Button
                             {
                                 // Changing the shortcut updates the hotkey badge through
-                                // SelectedScene.HasHotkey and HotkeyText.
+                                // Selected.HasHotkey and Selected.Hotkey.
                                 [!Button.CommandProperty] = new Binding("ChangeShortcutCommand"),
                                 Content = IconLabel("keyboard", "Change shortcut")
                             },
@@ -346,7 +346,7 @@ public sealed partial class SceneManagerWindow : Window
                         new Border
                         {
                             // The "All monitors" block writes one value to every monitor. It shows
-                            // only when ShowAllMonitors is true, and the per-monitor rows follow
+                            // only when ShowMasterCard is true, and the per-monitor rows follow
                             // below it.
                             Classes = { "setting-row", "scene-monitor" },
                             [!Visual.IsVisibleProperty] = new Binding("ShowMasterCard"),
@@ -421,7 +421,7 @@ public sealed partial class SceneManagerWindow : Window
 
     /// <summary>
     /// Builds one label, slider and value row from binding paths resolved against the current
-    /// DataContext. For example, "AllBrightnessMaximum", "AllBrightness" and "AllBrightnessText"
+    /// DataContext. For example, "MasterBrightnessMaximum", "MasterBrightness" and "MasterBrightnessLabel"
     /// bind the All-monitors brightness row. The value column is 40 pixels wide, so the value text
     /// needs to stay short.
     /// </summary>

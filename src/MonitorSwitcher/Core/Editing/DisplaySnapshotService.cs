@@ -27,6 +27,12 @@ public sealed class DisplaySnapshotService : IDisplaySnapshotService
         var sources = active.Select(p => (p.SourceInfo.AdapterId, p.SourceInfo.Id)).Distinct().ToList();
         var lit = new List<SnapshotDisplay>();
         var unlit = new List<SnapshotDisplay>();
+        // Clone partners share a source and its \\.\DISPLAYn; each partner after the first takes the
+        // lowest number no display has.
+        var numbers = active.Select(p => DisplayNumberOf(CCDWrapper.GetSourceGdiName(p.SourceInfo.AdapterId, p.SourceInfo.Id))).ToArray();
+        for (int i = 0; i < numbers.Length; i++)
+            if (numbers[i] > 0 && Array.IndexOf(numbers, numbers[i]) < i)
+                numbers[i] = Enumerable.Range(1, numbers.Length).First(n => !numbers.Contains(n));
         foreach (var target in active.Concat(all).Select(p => p.TargetInfo)
             .Where(t => t.TargetAvailable != 0).DistinctBy(t => (t.AdapterId, t.Id)))
         {
@@ -67,7 +73,7 @@ public sealed class DisplaySnapshotService : IDisplaySnapshotService
             lit.Add(new SnapshotDisplay
             {
                 Key = name.MonitorDevicePath,
-                DisplayNumber = DisplayNumberOf(gdiName),
+                DisplayNumber = numbers[index],
                 FriendlyName = name.MonitorFriendlyDeviceName,
                 DevicePath = name.MonitorDevicePath,
                 IsActive = true,

@@ -17,7 +17,8 @@ public sealed class SnapshotDisplay
     /// <summary>Stable identity: the monitor's device path.</summary>
     public required string Key { get; init; }
 
-    /// <summary>Windows' display number (from the source's \\.\DISPLAYn name); 0 when inactive.</summary>
+    /// <summary>Windows' display number (from the source's \\.\DISPLAYn name, a free one for a clone's
+    /// second partner); 0 when inactive.</summary>
     public int DisplayNumber { get; init; }
 
     public string FriendlyName { get; init; } = string.Empty;

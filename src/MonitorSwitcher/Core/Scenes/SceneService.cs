@@ -56,8 +56,8 @@ public sealed class SceneService : ISceneService
             try
             {
                 Directory.CreateDirectory(directory);
-                File.WriteAllText(FilePath(name), JsonSerializer.Serialize(scene, Json));
                 var order = ReadOrder();
+                File.WriteAllText(FilePath(name), JsonSerializer.Serialize(scene, Json));
                 if (!order.Contains(name, StringComparer.Ordinal))
                     WriteOrder([.. order, name]);
                 return true;
@@ -120,8 +120,9 @@ public sealed class SceneService : ISceneService
             {
                 if (!File.Exists(FilePath(oldName)) || File.Exists(FilePath(newName)))
                     return false;
+                var order = ReadOrder();
                 File.Move(FilePath(oldName), FilePath(newName));
-                WriteOrder(ReadOrder().Select(n => n == oldName ? newName : n).ToList());
+                WriteOrder(order.Select(n => n == oldName ? newName : n).ToList());
                 return true;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
