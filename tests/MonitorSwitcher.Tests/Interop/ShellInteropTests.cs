@@ -27,6 +27,7 @@ public sealed class ShellInteropTests : IDisposable
     {
         window.Dispose();
         Win32Host.Printed -= printed.Add;
+        Directory.Delete(folder, recursive: true);
     }
 
     private static string Repo(string path, [CallerFilePath] string source = "") =>
