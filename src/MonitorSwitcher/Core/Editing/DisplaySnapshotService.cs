@@ -27,9 +27,10 @@ public sealed class DisplaySnapshotService : IDisplaySnapshotService
         var sources = active.Select(p => (p.SourceInfo.AdapterId, p.SourceInfo.Id)).Distinct().ToList();
         var lit = new List<SnapshotDisplay>();
         var unlit = new List<SnapshotDisplay>();
+        var gdiNames = active.Select(p => CCDWrapper.GetSourceGdiName(p.SourceInfo.AdapterId, p.SourceInfo.Id)).ToArray();
+        var numbers = gdiNames.Select(DisplayNumberOf).ToArray();
         // Clone partners share a source and its \\.\DISPLAYn; each partner after the first takes the
         // lowest number no display has.
-        var numbers = active.Select(p => DisplayNumberOf(CCDWrapper.GetSourceGdiName(p.SourceInfo.AdapterId, p.SourceInfo.Id))).ToArray();
         for (int i = 0; i < numbers.Length; i++)
             if (numbers[i] > 0 && Array.IndexOf(numbers, numbers[i]) < i)
                 numbers[i] = Enumerable.Range(1, numbers.Length).First(n => !numbers.Contains(n));
@@ -65,7 +66,7 @@ public sealed class DisplaySnapshotService : IDisplaySnapshotService
             var path = active[index];
             var source = path.SourceInfo;
             var (x, y, size, hz) = ActiveMode(path, modes);
-            string? gdiName = CCDWrapper.GetSourceGdiName(source.AdapterId, source.Id);
+            string? gdiName = gdiNames[index];
             var listed = gdiName is null
                 ? []
                 : CCDWrapper.ListModes(gdiName).Select(m => new DisplayMode(m.Width, m.Height, m.RefreshHz)).ToList();
