@@ -118,13 +118,9 @@ internal sealed class DisplayApplySession : IDisplayApplySession
 
             // The scale belongs to the source, so a clone sets it once.
             if (display.ScalePercent is { } percent && scaled.Add((source.AdapterId, source.Id))
-                && CCDWrapper.GetScale(source.AdapterId, source.Id)?.CurrentPercent != percent)
+                && !CCDWrapper.EnsureScale(source.AdapterId, source.Id, percent))
             {
-                CCDWrapper.SetScale(source.AdapterId, source.Id, percent);
-                if (CCDWrapper.GetScale(source.AdapterId, source.Id)?.CurrentPercent != percent)
-                {
-                    failures.Add($"the {percent}% scale of {name}");
-                }
+                failures.Add($"the {percent}% scale of {name}");
             }
 
             if (display.Source.HdrSupported && CCDWrapper.GetHdr(target.AdapterId, target.Id)?.Enabled != display.HdrEnabled

@@ -16,14 +16,7 @@ internal static class DisplayConfigBuilder
     public static (CCDWrapper.DisplayConfigPathInfo[] Paths, CCDWrapper.DisplayConfigModeInfo[] Modes, PlannedDisplay[] Owners) Build(DisplayLayoutPlan plan)
     {
         var (all, _) = CCDWrapper.QueryConfig(activeOnly: false);
-        var live = new Dictionary<string, CCDWrapper.DisplayConfigPathInfo>(StringComparer.OrdinalIgnoreCase);
-        foreach (var path in all.DistinctBy(p => (p.TargetInfo.AdapterId, p.TargetInfo.Id)))
-        {
-            if (CCDWrapper.GetTargetName(path.TargetInfo.AdapterId, path.TargetInfo.Id) is { MonitorDevicePath.Length: > 0 } name)
-            {
-                live.TryAdd(name.MonitorDevicePath, path);
-            }
-        }
+        var live = CCDWrapper.PathsByDevicePath(all);
 
         (CCDWrapper.LUID Adapter, uint Id) TargetOf(PlannedDisplay d) =>
             !d.IsOfflineHardware && live.TryGetValue(d.Source.DevicePath, out var path)

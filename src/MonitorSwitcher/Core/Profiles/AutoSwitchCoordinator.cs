@@ -79,15 +79,7 @@ public sealed class AutoSwitchCoordinator
     private static HashSet<string> ConnectedDevicePaths()
     {
         var (paths, _) = CCDWrapper.QueryConfig(activeOnly: false);
-        var connected = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var target in paths.Select(p => p.TargetInfo).Where(t => t.TargetAvailable != 0))
-        {
-            if (CCDWrapper.GetTargetName(target.AdapterId, target.Id) is { MonitorDevicePath.Length: > 0 } name)
-            {
-                connected.Add(name.MonitorDevicePath);
-            }
-        }
-
-        return connected;
+        return CCDWrapper.PathsByDevicePath(paths.Where(p => p.TargetInfo.TargetAvailable != 0))
+            .Keys.ToHashSet(StringComparer.OrdinalIgnoreCase);
     }
 }
