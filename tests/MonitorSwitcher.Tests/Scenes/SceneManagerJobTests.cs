@@ -148,6 +148,11 @@ public sealed class SceneManagerJobTests
         bed.Dialogs.Answers.Enqueue(new HotkeyCapture(true, true, false, VirtualKey.P, false));
         await manager.ChangeShortcutCommand.ExecuteAsync(null);
         Assert.Equal("That shortcut is already bound to the profile 'Desk'.", Assert.Single(bed.Dialogs.Errors));
+        // A new shortcut leaves the cards' unsaved edits in place.
+        manager.Monitors[0].Brightness = 35;
+        bed.Dialogs.Answers.Enqueue(new HotkeyCapture(true, true, false, VirtualKey.M, false));
+        await manager.ChangeShortcutCommand.ExecuteAsync(null);
+        Assert.Equal(("Ctrl+Alt+M", true, 35d), (manager.Selected!.Hotkey, manager.IsDirty, manager.Monitors[0].Brightness));
 
         bed.Dialogs.Answers.Enqueue("Morning copy");
         await manager.DuplicateSelectedCommand.ExecuteAsync(null);

@@ -272,9 +272,10 @@ public sealed partial class ProfileEditorViewModel : ObservableObject
         }
 
         var existing = profiles.GetProfileNames();
-        // A replace prompt appears only when the name belongs to a different existing profile;
-        // re-saving under the profile's own name overwrites without asking.
-        if (existing.Contains(sanitized, StringComparer.Ordinal) && !string.Equals(sanitized, profileName, StringComparison.Ordinal))
+        // A replace prompt appears only when the name belongs to a different existing profile, in
+        // any letter case as file names ignore it; re-saving under the profile's own name
+        // overwrites without asking.
+        if (existing.Contains(sanitized, StringComparer.OrdinalIgnoreCase) && !string.Equals(sanitized, profileName, StringComparison.OrdinalIgnoreCase))
         {
             bool replace = await dialogs.ConfirmAsync(
                 "Save profile",

@@ -243,15 +243,16 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
     }
 
     /// <summary>Refills the scene list and selects the named scene, else the one selected before,
-    /// else the first; a changed selection loads that scene into the cards.</summary>
-    public void ReloadScenes(string? selectName = null)
+    /// else the first; a changed selection loads that scene into the cards, unless keepCards leaves
+    /// the cards and their unsaved edits as they are.</summary>
+    public void ReloadScenes(string? selectName = null, bool keepCards = false)
     {
         var wanted = selectName ?? Selected?.Name;
         var hotkeys = sceneHotkeyStore.Load();
         var active = lastScene.Get();
         // The Selected handler is skipped while Clear and Add run, so the list's own selection
         // changes do not load each scene in turn; the one real load happens once Selected is set
-        // below.
+        // below, unless keepCards skips it.
         suppressSelectionLoad = true;
         Scenes.Clear();
         foreach (var name in scenes.GetSceneNames())
@@ -260,11 +261,12 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
             Scenes.Add(new SceneEntryViewModel(name, hotkey?.ShortLabel ?? string.Empty,
                 string.Equals(name, active, StringComparison.Ordinal), DescribeScene(name)));
         }
-        suppressSelectionLoad = false;
+        suppressSelectionLoad = keepCards;
         // Setting Selected runs LoadSelectedScene only when the value changes; if the same entry
         // instance were kept nothing would reload, but Scenes was just refilled with new entries,
-        // so a match by name is always a new object and the scene is loaded again.
+        // so a match by name is always a new object and the scene is loaded again (keepCards aside).
         Selected = Scenes.FirstOrDefault(s => string.Equals(s.Name, wanted, StringComparison.Ordinal)) ?? Scenes.FirstOrDefault();
+        suppressSelectionLoad = false;
         OnPropertyChanged("HasScenes");
         OnPropertyChanged(nameof(Summary));
         // With no scenes left the Selected handler has nothing to load into, so the cards and the
@@ -288,9 +290,9 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
         var name = ProfileService.SanitizeProfileName(prompt);
         if (name.Length == 0)
             return;
-        // The duplicate check uses the sanitised name, so two inputs that sanitise to the same
-        // name collide.
-        if (scenes.GetSceneNames().Contains(name, StringComparer.Ordinal))
+        // The duplicate check uses the sanitised name in any letter case, so two inputs that
+        // sanitise to the same file name collide.
+        if (scenes.GetSceneNames().Contains(name, StringComparer.OrdinalIgnoreCase))
         {
             await dialogs.ShowErrorAsync("New scene", $"A scene named '{name}' already exists.");
             return;
@@ -581,7 +583,8 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
         }
         sceneHotkeyStore.Save(hotkeys);
         sceneHotkeysChanged(hotkeys.Select(h => h.ToHotkey()));
-        ReloadScenes();
+        // Only the row's shortcut label changes; the cards keep any unsaved edits.
+        ReloadScenes(keepCards: true);
     }
 
     [RelayCommand]
