@@ -777,7 +777,7 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
         var candidate = "New scene";
         var number = 2;
         // Numbering starts at 2, so the second proposal is "New scene 2", never "New scene 1".
-        while (taken.Contains(candidate, StringComparer.Ordinal))
+        while (taken.Contains(candidate, StringComparer.OrdinalIgnoreCase))
         {
             candidate = $"New scene {number}";
             number++;
