@@ -69,9 +69,9 @@ internal class Resources : INotifyPropertyChanged
     }
 
     [DataObjectMethod(DataObjectMethodType.Update)]
-    public static void SetCultureForApp(SupportedCultures seletcedCulture)
+    public static void SetCultureForApp(SupportedCultures selectedCulture)
     {
-        string cultureToLoad = GetLanguageAsCultureName(seletcedCulture);
+        string cultureToLoad = GetLanguageAsCultureName(selectedCulture);
         SetCultureForApp(cultureToLoad);
     }
 

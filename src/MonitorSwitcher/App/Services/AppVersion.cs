@@ -9,12 +9,12 @@ namespace MonitorSwitcher.App.Services;
 public static class AppVersion
 {
     /// <summary>e.g. "1.5.1"; empty if the assembly carries no informational version.</summary>
-    public static string Current => Value.Value;
+    public static string Current => CachedVersion.Value;
 
     /// <summary>
     /// Lazy means the attribute is read once, on first access to Current, and the result is cached.
     /// </summary>
-    private static readonly Lazy<string> Value = new(Read);
+    private static readonly Lazy<string> CachedVersion = new(Read);
 
     private static string Read()
     {

@@ -5,7 +5,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using MonitorSwitcher.Core.Interop;
-using WinPixelBox = MonitorSwitcher.Core.Interop.PixelBox;
 
 namespace MonitorSwitcher.App.Views;
 
@@ -67,17 +66,17 @@ public sealed partial class TrayPopupWindow : Window
         var screen = Screens.ScreenFromPoint(anchor) ?? Screens.Primary;
         if (screen is null) return;
 
-        var wa = screen.WorkingArea;
+        var workArea = screen.WorkingArea;
         var scale = screen.Scaling;
         // At scale 1.5 a 200.4 DIP width becomes 301 pixels; rounding up keeps the clamp from
         // letting an edge spill past the work area.
-        var sizePx = new WinPixelBox(0, 0,
+        var sizePx = new PixelBox(0, 0,
             (int)Math.Ceiling(ClientSize.Width * scale),
             (int)Math.Ceiling(ClientSize.Height * scale));
 
-        (int px, int py) = PopupPlacement.Calculate(anchor.X, anchor.Y,
-            new WinPixelBox(wa.X, wa.Y, wa.Width, wa.Height), sizePx);
+        (int x, int y) = PopupPlacement.Calculate(anchor.X, anchor.Y,
+            new PixelBox(workArea.X, workArea.Y, workArea.Width, workArea.Height), sizePx);
 
-        Position = new PixelPoint(px, py);
+        Position = new PixelPoint(x, y);
     }
 }
