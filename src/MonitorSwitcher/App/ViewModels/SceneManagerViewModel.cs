@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using MonitorSwitcher.Core.Ddc;
 using MonitorSwitcher.Core.Hotkeys;
 using MonitorSwitcher.Core.Icc;
+using MonitorSwitcher.Core.Models;
 using MonitorSwitcher.Core.Profiles;
 using MonitorSwitcher.Core.Scenes;
 using MonitorSwitcher.Core.Services;
@@ -19,7 +20,7 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
     /// <summary>
     /// The DDC/CI controls read from each monitor: brightness, contrast, colour preset and picture mode.
     /// </summary>
-    private static readonly byte[] ControlCodes = { 0x10, 0x12, 0x14, 0xDC };
+    private static readonly byte[] ControlCodes = { VcpCodes.Brightness, VcpCodes.Contrast, VcpCodes.ColorPreset, VcpCodes.DisplayMode };
 
     private readonly ISceneService scenes;
     private readonly IDdcService ddc;
@@ -758,10 +759,10 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
             {
                 monitorDevicePath = monitor.DevicePath,
                 monitorFriendlyDevice = monitor.FriendlyName,
-                brightness = ReadOrNull(reads, 0x10),
-                contrast = ReadOrNull(reads, 0x12),
-                colorPreset = ReadOrNull(reads, 0x14),
-                pictureMode = ReadOrNull(reads, 0xDC),
+                brightness = ReadOrNull(reads, VcpCodes.Brightness),
+                contrast = ReadOrNull(reads, VcpCodes.Contrast),
+                colorPreset = ReadOrNull(reads, VcpCodes.ColorPreset),
+                pictureMode = ReadOrNull(reads, VcpCodes.DisplayMode),
             };
             monitors.Add(settings);
         }

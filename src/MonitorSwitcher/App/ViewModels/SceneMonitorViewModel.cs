@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using MonitorSwitcher.Core.Ddc;
+using MonitorSwitcher.Core.Models;
 using MonitorSwitcher.Core.Scenes;
 
 namespace MonitorSwitcher.App.ViewModels;
@@ -65,28 +66,28 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
         if (caps == null)
             return;
 
-        SupportsBrightness = caps.SupportedVcps.Contains((byte)0x10);
-        SupportsContrast = caps.SupportedVcps.Contains((byte)0x12);
-        SupportsColorPreset = caps.SupportedVcps.Contains((byte)0x14);
-        SupportsPictureMode = caps.SupportedVcps.Contains((byte)0xDC);
+        SupportsBrightness = caps.SupportedVcps.Contains(VcpCodes.Brightness);
+        SupportsContrast = caps.SupportedVcps.Contains(VcpCodes.Contrast);
+        SupportsColorPreset = caps.SupportedVcps.Contains(VcpCodes.ColorPreset);
+        SupportsPictureMode = caps.SupportedVcps.Contains(VcpCodes.DisplayMode);
 
-        ColorPresetChoices = BuildChoices(caps, 0x14);
-        PictureModeChoices = BuildChoices(caps, 0xDC);
+        ColorPresetChoices = BuildChoices(caps, VcpCodes.ColorPreset);
+        PictureModeChoices = BuildChoices(caps, VcpCodes.DisplayMode);
         IccProfileChoices = installedIccProfiles;
 
         // Seed each control from what the monitor reports now.
-        InitializeControl(0x10, current, stored?.brightness,
+        InitializeControl(VcpCodes.Brightness, current, stored?.brightness,
             (value, max) => { BrightnessMaximum = max; Brightness = value; },
             include => IncludeBrightness = include);
-        InitializeControl(0x12, current, stored?.contrast,
+        InitializeControl(VcpCodes.Contrast, current, stored?.contrast,
             (value, max) => { ContrastMaximum = max; Contrast = value; },
             include => IncludeContrast = include);
 
-        InitializeControl(0x14, current, stored?.colorPreset,
+        InitializeControl(VcpCodes.ColorPreset, current, stored?.colorPreset,
             (value, _) => SelectedColorPreset = FindChoice(ColorPresetChoices, (uint)value), _ => { });
         IncludeColorPreset = stored?.colorPreset != null;
 
-        InitializeControl(0xDC, current, stored?.pictureMode,
+        InitializeControl(VcpCodes.DisplayMode, current, stored?.pictureMode,
             (value, _) => SelectedPictureMode = FindChoice(PictureModeChoices, (uint)value), _ => { });
         IncludePictureMode = stored?.pictureMode != null;
 
@@ -212,26 +213,26 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
         OnPropertyChanged(nameof(BrightnessLabel));
         // The same truncated value is what reaches the monitor, so the label and the hardware
         // agree.
-        OnControlValueChanged(0x10, (uint)value);
+        OnControlValueChanged(VcpCodes.Brightness, (uint)value);
     }
 
     partial void OnContrastChanged(double value)
     {
         OnPropertyChanged(nameof(ContrastLabel));
-        OnControlValueChanged(0x12, (uint)value);
+        OnControlValueChanged(VcpCodes.Contrast, (uint)value);
     }
 
     partial void OnSelectedColorPresetChanged(VcpChoice? value)
     {
         // A cleared selection sends nothing. There is no value to write for it.
         if (value != null)
-            OnControlValueChanged(0x14, value.Value);
+            OnControlValueChanged(VcpCodes.ColorPreset, value.Value);
     }
 
     partial void OnSelectedPictureModeChanged(VcpChoice? value)
     {
         if (value != null)
-            OnControlValueChanged(0xDC, value.Value);
+            OnControlValueChanged(VcpCodes.DisplayMode, value.Value);
     }
 
     /// <summary>The scene entry to persist, from whatever each control holds now.</summary>
@@ -264,22 +265,22 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
         var any = false;
         if (IncludeBrightness && SupportsBrightness)
         {
-            EnqueueWrite(0x10, (uint)Brightness);
+            EnqueueWrite(VcpCodes.Brightness, (uint)Brightness);
             any = true;
         }
         if (IncludeContrast && SupportsContrast)
         {
-            EnqueueWrite(0x12, (uint)Contrast);
+            EnqueueWrite(VcpCodes.Contrast, (uint)Contrast);
             any = true;
         }
         if (IncludePictureMode && SelectedPictureMode != null)
         {
-            EnqueueWrite(0xDC, SelectedPictureMode.Value);
+            EnqueueWrite(VcpCodes.DisplayMode, SelectedPictureMode.Value);
             any = true;
         }
         if (IncludeColorPreset && SelectedColorPreset != null)
         {
-            EnqueueWrite(0x14, SelectedColorPreset.Value);
+            EnqueueWrite(VcpCodes.ColorPreset, SelectedColorPreset.Value);
             any = true;
         }
         // True when at least one included value was queued, not when it reached the monitor. Await
@@ -302,16 +303,16 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
                 EnqueueWrite(code, original);
                 switch (code)
                 {
-                    case 0x10:
+                    case VcpCodes.Brightness:
                         Brightness = original;
                         break;
-                    case 0x12:
+                    case VcpCodes.Contrast:
                         Contrast = original;
                         break;
-                    case 0x14:
+                    case VcpCodes.ColorPreset:
                         SelectedColorPreset = FindChoice(ColorPresetChoices, original);
                         break;
-                    case 0xDC:
+                    case VcpCodes.DisplayMode:
                         SelectedPictureMode = FindChoice(PictureModeChoices, original);
                         break;
                 }
@@ -454,8 +455,8 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
         var parts = new List<string>();
         if (stored.brightness is { } b) parts.Add($"Brightness {b}");
         if (stored.contrast is { } c) parts.Add($"Contrast {c}");
-        if (stored.colorPreset is { } p) parts.Add("Preset " + VcpValueNames.For(0x14, p));
-        if (stored.pictureMode is { } m) parts.Add("Mode " + VcpValueNames.For(0xDC, m));
+        if (stored.colorPreset is { } p) parts.Add("Preset " + VcpValueNames.For(VcpCodes.ColorPreset, p));
+        if (stored.pictureMode is { } m) parts.Add("Mode " + VcpValueNames.For(VcpCodes.DisplayMode, m));
         if (stored.iccProfile is { } icc) parts.Add("Profile " + icc);
         // An entry with nothing stored still gets a sentence instead of an empty line.
         return parts.Count == 0
