@@ -163,7 +163,7 @@ public sealed class App : Application
         // The scene hotkeys share the profile hotkeys' message window, so both services see every
         // message; the separate id range 24576–49151 keeps scene registrations from colliding with
         // profile ids, and each service reacts only to ids it registered.
-        messageWindow!.MessageReceived += sceneHotkeys.HandleMessage;
+        messageWindow.MessageReceived += sceneHotkeys.HandleMessage;
         sceneHotkeys.HotkeyActivated += (_, sceneName) => ApplySceneInBackground(sceneName);
         sceneHotkeys.Apply(Services.GetRequiredService<ISceneHotkeySettingsStore>().Load()
             .Select(h => h.ToHotkey()));
@@ -194,7 +194,7 @@ public sealed class App : Application
         {
             // Device notifications can fail to register; the app then runs without automatic
             // switching on plug/unplug instead of failing startup.
-            topologyWatcher = new DisplayTopologyWatcher(messageWindow!.Handle);
+            topologyWatcher = new DisplayTopologyWatcher(messageWindow.Handle);
             messageWindow.MessageReceived += topologyWatcher.HandleMessage;
             // The watcher raises Changed from the message pump; posting to the UI thread keeps the
             // auto-switch run and its balloons on the UI thread.

@@ -70,7 +70,7 @@ internal static class Program
             return;
 
         // Local time in sortable "s" format; the exception text includes the stack trace.
-        var line = $"[{DateTime.Now:s}] {kind}: {exception}{"\r\n"}";
+        var line = $"[{DateTime.Now:s}] {kind}: {exception}\r\n";
         Console.Error.Write(line);
         // Logging must never throw from a crash handler; an unwritable folder only loses the file
         // copy, stderr still has it.

@@ -301,7 +301,7 @@ public sealed partial class ProfileManagerViewModel : ObservableObject
         {
             await dialogs.ShowErrorAsync(
                 "Apply profile",
-                "Failed to apply the profile '" + entry.Name + "'.\r\n" + "\r\n" + result.Reason);
+                "Failed to apply the profile '" + entry.Name + "'.\r\n\r\n" + result.Reason);
             return;
         }
 
@@ -316,7 +316,7 @@ public sealed partial class ProfileManagerViewModel : ObservableObject
         {
             await dialogs.ShowInfoAsync(
                 "Apply profile",
-                "Applied '" + entry.Name + "', with a note:" + "\r\n" + "\r\n" + warning);
+                "Applied '" + entry.Name + "', with a note:\r\n\r\n" + warning);
         }
     }
 
@@ -400,7 +400,7 @@ public sealed partial class ProfileManagerViewModel : ObservableObject
             case ProfileFileStatus.NotJson:
                 await dialogs.ShowErrorAsync(
                     "Import profile",
-                    "'" + fileName + "' is not valid JSON, so it cannot be a monitor profile." + "\r\n" + "\r\n" + check.Detail);
+                    "'" + fileName + "' is not valid JSON, so it cannot be a monitor profile.\r\n\r\n" + check.Detail);
                 return;
 
             case ProfileFileStatus.NoMonitors:

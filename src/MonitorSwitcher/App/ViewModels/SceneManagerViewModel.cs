@@ -35,7 +35,7 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
     private readonly IIccProfileService? iccProfiles;
 
     /// <summary>The monitor set of the scene shown; every write below goes through it.</summary>
-    private MonitorSwitcher.Core.Ddc.IDdcSession? session;
+    private IDdcSession? session;
 
     /// <summary>The scene file on disk for the selected entry: its base set plus every variant.</summary>
     private Scene? loadedScene;
@@ -268,7 +268,7 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
         // so a match by name is always a new object and the scene is loaded again (keepCards aside).
         Selected = Scenes.FirstOrDefault(s => string.Equals(s.Name, wanted, StringComparison.Ordinal)) ?? Scenes.FirstOrDefault();
         suppressSelectionLoad = false;
-        OnPropertyChanged("HasScenes");
+        OnPropertyChanged(nameof(HasScenes));
         OnPropertyChanged(nameof(Summary));
         // With no scenes left the Selected handler has nothing to load into, so the cards and the
         // loaded scene are cleared here, or the last deleted scene would stay on screen.
@@ -437,7 +437,7 @@ public sealed partial class SceneManagerViewModel : ObservableObject, IDisposabl
         until = string.Empty;
         // The && stops at the first bad time, so until stays empty if from fails, which is why it
         // is preset above.
-        return TryNormalizeTime(input.From, out from!) && TryNormalizeTime(input.Until, out until!);
+        return TryNormalizeTime(input.From, out from) && TryNormalizeTime(input.Until, out until);
     }
 
     private static bool TryNormalizeTime(string text, out string normalized)

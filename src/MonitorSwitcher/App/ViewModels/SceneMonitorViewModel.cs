@@ -247,8 +247,8 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
         {
             monitorDevicePath = monitor!.DevicePath,
             monitorFriendlyDevice = monitor.FriendlyName,
-            brightness = IncludeBrightness && SupportsBrightness ? (uint?)(uint)Brightness : null,
-            contrast = IncludeContrast && SupportsContrast ? (uint?)(uint)Contrast : null,
+            brightness = IncludeBrightness && SupportsBrightness ? (uint)Brightness : null,
+            contrast = IncludeContrast && SupportsContrast ? (uint)Contrast : null,
             colorPreset = IncludeColorPreset ? SelectedColorPreset?.Value : null,
             pictureMode = IncludePictureMode ? SelectedPictureMode?.Value : null,
             iccProfile = IncludeIccProfile && !string.IsNullOrEmpty(SelectedIccProfile) ? SelectedIccProfile : null,
@@ -419,7 +419,7 @@ public sealed partial class SceneMonitorViewModel : ObservableObject
 
         // A stored value wins over the live one, and 0 is used when neither exists. With stored 70
         // and current 40, the slider shows 70 while the original kept for cancel is 40.
-        setValueAndMax((double)(stored ?? current ?? 0), max);
+        setValueAndMax(stored ?? current ?? 0, max);
         // Include starts ticked only when the scene already stored this code. A live reading alone
         // never includes it.
         setInclude(stored != null);

@@ -81,8 +81,7 @@ public sealed class IdentifyOverlayWindow : Window
 
         // Each timer closes whatever is open when it fires, which can include markers from a later
         // call.
-        Action closeAll = CloseAll;
-        DispatcherTimer.RunOnce(closeAll, duration);
+        DispatcherTimer.RunOnce(CloseAll, duration);
     }
 
     private static void CloseAll()
